@@ -16,6 +16,12 @@ namespace Obvavio.Blazor.PeerJS.Services
         Task<object> Handle(PeerJSData data);
     }
     /// <summary>
+    /// Marks a handler that sends no reply, so the receiving side stays silent after handling.
+    /// </summary>
+    public interface IPeerJsNoResponseRequestHandler
+    {
+    }
+    /// <summary>
     /// Implementers must also supply the untyped Handle, so one class serves both the typed call
     /// and the PeerJSData entry point.
     /// </summary>

@@ -104,7 +104,7 @@ public sealed class Peer : IAsyncDisposable
         OnConnection?.Invoke(dataConnection);
     }
 
-    public DataConnection Connect(string peerId, Action<DataConnection> onOpen, ConnectOptions connectOptions,
+    public DataConnection Connect(string peerId, Action<DataConnection> onOpen, Models.ConnectOptions connectOptions,
         CancellationToken token = default)
     {
         // Only these three option fields are passed to the JavaScript connect call.

@@ -320,7 +320,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         {
             // Source lets the remote ignore links from itself. Id is the key that both sides store
             // the link under.
-            PeerJSMetadata meta = new()
+            Models.PeerJSMetadata meta = new()
             {
                 Source = Id!,
                 Id = id,
@@ -332,7 +332,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
             // Requires SetCustomConfig or EnsureIsInitialized to have run, since _peer and Id are
             // read as non-null.
-            var conn = _peer!.Connect(peerId, OnOpen, new ConnectOptions()
+            var conn = _peer!.Connect(peerId, OnOpen, new Models.ConnectOptions()
             {
                 Reliable = reliable,
                 Metadata = meta,
@@ -393,7 +393,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
         try
         {
-            PeerJSMetadata meta = new()
+            Models.PeerJSMetadata meta = new()
             {
                 Source = Id!,
                 Id = id,
@@ -401,7 +401,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
             meta.SetDataHandlerType<TRequest>();
 
-            var conn = _peer!.Connect(peerId, OnOpen, new ConnectOptions()
+            var conn = _peer!.Connect(peerId, OnOpen, new Models.ConnectOptions()
             {
                 Reliable = reliable,
                 Metadata = meta,

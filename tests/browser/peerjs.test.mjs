@@ -1,0 +1,92 @@
+// Drives the example in headless Chromium; run through run.sh, which starts the servers.
+import { test, before, after } from "node:test";
+import assert from "node:assert/strict";
+import { chromium } from "playwright-core";
+
+let browser;
+
+before(async () => {
+    browser = await chromium.launch({
+        executablePath: "/usr/bin/chromium",
+        args: ["--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
+            "--disable-background-networking", "--disable-component-update", "--disable-sync",
+            "--disable-features=WebRtcHideLocalIpsWithMdns",
+            "--host-resolver-rules=MAP 0.peerjs.com 127.0.0.1", "--ignore-certificate-errors"]
+    });
+});
+
+after(() => browser?.close());
+
+async function open(t) {
+    const page = await browser.newPage();
+    t.after(() => page.close());
+    await page.goto("http://127.0.0.1:5000/");
+    await page.waitForSelector("#start");
+    return page;
+}
+
+/** Waits for a log line that starts with the given text and returns it. */
+async function logLine(page, start) {
+    const line = await page.waitForFunction(
+        s => [...document.querySelectorAll("#log li")].map(li => li.textContent).find(l => l.startsWith(s)),
+        start, { timeout: 30000 });
+    return line.jsonValue();
+}
+
+async function start(page, id, server) {
+    if (server !== undefined) await page.fill("#server", server);
+    await page.fill("#peer-id", id ?? "");
+    await page.click("#start");
+    await logLine(page, "started: ");
+    return page.textContent("#id");
+}
+
+/** Starts two pages with these ids on the local server and connects the first to the second. */
+async function connected(t, from, to, button = "#connect") {
+    const [sender, receiver] = [await open(t), await open(t)];
+    await start(sender, from);
+    await start(receiver, to);
+    await sender.fill("#remote", to);
+    await sender.click(button);
+    await logLine(sender, "connected: ");
+    return [sender, receiver];
+}
+
+async function send(page, text, button = "#send") {
+    await page.fill("#text", text);
+    await page.click(button);
+}
+
+test("starts with a chosen id on a chosen server", async t => {
+    assert.equal(await start(await open(t), "alice"), "alice");
+});
+
+test("starts on the default server", async t => {
+    assert.match(await start(await open(t), null, ""), /^[0-9a-f-]{36}$/);
+});
+
+test("request/response: replies come back upper-cased, a remote failure as PeerJsDistantException", async t => {
+    const [sender] = await connected(t, "bob", "carol");
+    await send(sender, "hello");
+    assert.equal(await logLine(sender, "reply: "), "reply: HELLO");
+    await send(sender, "world");
+    await logLine(sender, "reply: WORLD");
+    await send(sender, "");
+    assert.match(await logLine(sender, "PeerJsDistantException"), /other peer side/);
+});
+
+test("one-way: the text shows up on the receiving page", async t => {
+    const [sender, receiver] = await connected(t, "dave", "erin", "#connect-oneway");
+    await send(sender, "psst", "#send-oneway");
+    await logLine(sender, "sent: psst");
+    await logLine(receiver, "received: psst");
+});
+
+test("close: the connexion is gone after Close", async t => {
+    const [sender] = await connected(t, "frank", "grace");
+    const connexion = await sender.textContent("#connexion");
+    await sender.click("#close");
+    await logLine(sender, "closed: ");
+    await send(sender, "late");
+    assert.equal(await logLine(sender, "KeyNotFoundException"), `KeyNotFoundException: connexion ${connexion} not found`);
+});
