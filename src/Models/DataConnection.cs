@@ -30,11 +30,9 @@ public class DataConnection : IAsyncDisposable
         // The trailing number is the count of event arguments forwarded to .NET.
         _synchronousModule.InvokeVoid("RegisterEvent", _conn, "open", _dotNetObjectReference, nameof(ExecOnOpen), 0);
         _synchronousModule.InvokeVoid("RegisterEvent", _conn, "close", _dotNetObjectReference, nameof(ExecOnClose), 0);
-        // A disconnected event raises OnClose, not OnDisconnected.
-        _synchronousModule.InvokeVoid("RegisterEvent", _conn, "disconnected", _dotNetObjectReference, nameof(ExecOnClose), 0);
+        _synchronousModule.InvokeVoid("RegisterEvent", _conn, "disconnected", _dotNetObjectReference, nameof(ExecOnDisconnected), 0);
         _synchronousModule.InvokeVoid("RegisterEvent", _conn, "data", _dotNetObjectReference, nameof(ExecOnData), 1);
-        // Errors are routed to ExecOnData, so OnError is never raised by this registration.
-        _synchronousModule.InvokeVoid("RegisterEvent", _conn, "error", _dotNetObjectReference, nameof(ExecOnData), 1);
+        _synchronousModule.InvokeVoid("RegisterEventWithRefParam", _conn, "error", _dotNetObjectReference, nameof(ExecOnError));
     }
 
     #region Events

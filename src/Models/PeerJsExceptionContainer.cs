@@ -21,10 +21,7 @@ public class PeerJsExceptionContainer
     public string? ExceptionFullName { get; set; }
     public string? Message { get; set; }
     public string? StackTrace { get; set; }
-    /// <summary>
-    /// Being private, the inner exception is skipped by property-based serializers.
-    /// </summary>
-    private PeerJsExceptionContainer? InnerException { get; set; }
+    public PeerJsExceptionContainer? InnerException { get; set; }
 
     public Exception GetException() => new PeerJsDistantException(this);
 }

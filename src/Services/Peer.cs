@@ -16,6 +16,10 @@ public sealed class Peer : IAsyncDisposable
     private readonly IJSObjectReference _peer;
     private readonly IJSInProcessObjectReference _synchronousPeer;
 
+    // Only a module that this class imported itself is disposed with the peer; a module handed in
+    // stays with its owner, who may build further peers from it.
+    private bool _ownsModule;
+
     public string Id { get; private set; } = null!;
 
     private Peer(IJSObjectReference peer, IJSObjectReference module)
@@ -30,9 +34,14 @@ public sealed class Peer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // Disposes the peer before the module, because the peer is created from the module.
+        // Ends the JavaScript peer, then disposes the peer before the module, because the peer is
+        // created from the module.
+        _synchronousPeer.InvokeVoid("destroy");
         await _peer.DisposeAsync();
-        await _module.DisposeAsync();
+        if (_ownsModule)
+        {
+            await _module.DisposeAsync();
+        }
     }
 
     #region Events
@@ -55,7 +64,9 @@ public sealed class Peer : IAsyncDisposable
             + Guid.NewGuid()).AsTask());
 
         var module = await moduleTask.Value;
-        return BuildPeer(module);
+        var peer = BuildPeer(module);
+        peer._ownsModule = true;
+        return peer;
     }
 
     public static Peer BuildPeer(IJSObjectReference module)

@@ -36,7 +36,7 @@ public class PeerJSData
                          throw new ArgumentException(nameof(Type));
         set
         {
-            // The setter records names only and leaves the cached type untouched.
+            _type = value;
             TypeAssembly = value.Assembly.FullName;
             TypeFullName = value.FullName;
         }

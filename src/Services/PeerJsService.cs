@@ -77,7 +77,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     /// <returns>task</returns>
     public async Task SetCustomConfig(string peerjsServerUrl, string? id = null)
     {
-        // Any earlier peer is disposed before it is replaced.
+        // Any earlier peer is ended and disposed before it is replaced.
         if (_peer != null)
         {
             await _peer.DisposeAsync();
@@ -184,6 +184,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     public async Task<TResponse?> SendRequest<TRequest, TData, TResponse>(string connexionId, TData? data, int? timeout = null) where TRequest : IPeerJsRequestHandler<TData, TResponse>
     {
         await EnsureIsInitialized();
+        await ClearExpiredConnexions();
 
         Exception? exception = null;
 
@@ -285,6 +286,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     {
         // This one-way variant sends and returns without waiting for any reply.
         await EnsureIsInitialized();
+        await ClearExpiredConnexions();
 
         //Get DataConnection
         var conn = GetDataConnection(connexionId) ?? throw new KeyNotFoundException($"connexion {connexionId} not found");
@@ -310,6 +312,9 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     /// <returns>A task that represents the asynchronous operation. The task result contains the connexion ID.</returns>
     public async Task<string> InitConnexion<TRequest, TData, TResponse>(string peerId, bool reliable = false, ESerializationType serializationType = ESerializationType.none, int? timeout = null) where TRequest : IPeerJsRequestHandler<TData, TResponse>
     {
+        await EnsureIsInitialized();
+        await ClearExpiredConnexions();
+
         var id = Guid.NewGuid().ToString();
 
         await ClearConnexion(id);
@@ -330,8 +335,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             // SendRequest checks it against its own TRequest.
             meta.SetDataHandlerType<TRequest>();
 
-            // Requires SetCustomConfig or EnsureIsInitialized to have run, since _peer and Id are
-            // read as non-null.
+            // EnsureIsInitialized above has set _peer and Id.
             var conn = _peer!.Connect(peerId, OnOpen, new Models.ConnectOptions()
             {
                 Reliable = reliable,
@@ -349,6 +353,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
             // The connection is stored only once it has opened. On timeout nothing is stored.
             _connexions[id] = conn;
+            _connexionsLastUpdate[id] = DateTime.Now;
 
             return id;
         }
@@ -385,6 +390,9 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     {
         // Same flow as the overload with a response, except that serialization defaults to binary
         // instead of none.
+        await EnsureIsInitialized();
+        await ClearExpiredConnexions();
+
         var id = Guid.NewGuid().ToString();
 
         await ClearConnexion(id);
@@ -417,6 +425,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             conn.OnOpen -= OnOpen;
 
             _connexions[id] = conn;
+            _connexionsLastUpdate[id] = DateTime.Now;
 
             return id;
         }
@@ -446,7 +455,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     /// <returns>task</returns>
     public async Task ClearConnexion(string connexionId)
     {
-        // The connection is read before it is removed from both maps, so it can still be destroyed
+        // The connection is read before it is removed from both maps, so it can still be closed
         // afterwards.
         _connexions.TryGetValue(connexionId, out var conn);
         _connexionsLastUpdate.Remove(connexionId);
@@ -454,15 +463,15 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
         if (conn != null)
         {
-            // await using disposes the connection whether or not Destroy throws.
+            // await using disposes the connection whether or not Close throws.
             await using (conn)
             {
                 try
                 {
-                    // OnCloseConnexion is unhooked before Destroy so the close event does not
+                    // OnCloseConnexion is unhooked before Close so the close event does not
                     // re-enter ClearConnexion for this id.
                     conn.OnClose -= OnCloseConnexion;
-                    conn.Destroy();
+                    conn.Close();
                 }
                 catch (Exception e)
                 {
@@ -496,6 +505,18 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         _connexions.TryGetValue(connexionId, out var conn);
         _connexionsLastUpdate[connexionId] = DateTime.Now;
         return conn;
+    }
+
+    /// <summary>
+    /// Clears the connexions whose last update is older than the connexion lifespan.
+    /// </summary>
+    /// <returns>task</returns>
+    private async Task ClearExpiredConnexions()
+    {
+        foreach (var connexionId in _connexionsLastUpdate.Where(c => DateTime.Now - c.Value > _connexionLifeSpan).Select(c => c.Key).ToList())
+        {
+            await ClearConnexion(connexionId);
+        }
     }
 
     #region connexion received from remote
@@ -616,7 +637,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             return false;
         }
 
-        // When the remote closes, ClearConnexion removes the entry and destroys the connection.
+        // When the remote closes, ClearConnexion removes the entry and closes the connection.
         conn.OnClose += OnCloseConnexion;
         _connexionsLastUpdate[id] = DateTime.Now;
         return true;

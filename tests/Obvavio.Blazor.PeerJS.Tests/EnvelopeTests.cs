@@ -19,6 +19,18 @@ public class PeerJSDataTests
     }
 
     [Fact]
+    public void SettingTheTypeReplacesTheResolvedOne()
+    {
+        var data = new PeerJSData("text");
+        Assert.Equal(typeof(string), data.Type);
+
+        data.SetDataHandlerType<int>();
+
+        Assert.Equal(typeof(int), data.Type);
+        Assert.True(data.JSRefIs<int>());
+    }
+
+    [Fact]
     public void NullDataCarriesNoType()
     {
         var received = PeerJSData.Deserialize(new PeerJSData(null).Serialize())!;
@@ -62,14 +74,17 @@ public class EnumExtentTests
 public class PeerJsExceptionContainerTests
 {
     [Fact]
-    public void GetExceptionGivesDistantExceptionWithTheRemoteDetails()
+    public void RemoteFailureArrivesAsDistantExceptionWithItsChain()
     {
-        var container = new PeerJsExceptionContainer(new InvalidOperationException("remote failure"));
+        var sent = new PeerJsExceptionContainer(
+            new InvalidOperationException("remote failure", new ArgumentException("inner cause")));
+        var container = PeerJSData.Deserialize(new PeerJSData(sent).Serialize())!.JSRefAs<PeerJsExceptionContainer>()!;
 
         var exception = Assert.IsType<PeerJsDistantException>(container.GetException());
 
         Assert.Same(container, exception.PeerJsExceptionContainer);
         Assert.Equal(typeof(InvalidOperationException).FullName, container.ExceptionFullName);
         Assert.Equal("remote failure", container.Message);
+        Assert.Equal("inner cause", container.InnerException?.Message);
     }
 }

@@ -37,7 +37,7 @@ async function start(page, id, server) {
     if (server !== undefined) await page.fill("#server", server);
     await page.fill("#peer-id", id ?? "");
     await page.click("#start");
-    await logLine(page, "started: ");
+    await logLine(page, `started: ${id ?? ""}`);
     return page.textContent("#id");
 }
 
@@ -57,12 +57,27 @@ async function send(page, text, button = "#send") {
     await page.click(button);
 }
 
-test("starts with a chosen id on a chosen server", async t => {
-    assert.equal(await start(await open(t), "alice"), "alice");
+test("starts with a chosen id on a chosen server, and again with another id", async t => {
+    const [page, other] = [await open(t), await open(t)];
+    assert.equal(await start(page, "alice"), "alice");
+    assert.equal(await start(page, "alice2"), "alice2");
+    await start(other, "henry");
+    await other.fill("#remote", "alice2");
+    await other.click("#connect");
+    await logLine(other, "connected: ");
+    await send(other, "again");
+    await logLine(other, "reply: AGAIN");
 });
 
-test("starts on the default server", async t => {
-    assert.match(await start(await open(t), null, ""), /^[0-9a-f-]{36}$/);
+test("starts on the default server, also when Connect comes first", async t => {
+    const [page, other] = [await open(t), await open(t)];
+    const id = await start(page, null, "");
+    assert.match(id, /^[0-9a-f-]{36}$/);
+    await other.fill("#remote", id);
+    await other.click("#connect");
+    await logLine(other, "connected: ");
+    await send(other, "first");
+    await logLine(other, "reply: FIRST");
 });
 
 test("request/response: replies come back upper-cased, a remote failure as PeerJsDistantException", async t => {
@@ -85,8 +100,11 @@ test("one-way: the text shows up on the receiving page", async t => {
 test("close: the connexion is gone after Close", async t => {
     const [sender] = await connected(t, "frank", "grace");
     const connexion = await sender.textContent("#connexion");
+    const warnings = [];
+    sender.on("console", message => message.type() === "warning" && warnings.push(message.text()));
     await sender.click("#close");
     await logLine(sender, "closed: ");
     await send(sender, "late");
     assert.equal(await logLine(sender, "KeyNotFoundException"), `KeyNotFoundException: connexion ${connexion} not found`);
+    assert.deepEqual(warnings.filter(w => w.includes("PeerJsService")), []);
 });
