@@ -41,14 +41,18 @@ async function start(page, id, server) {
     return page.textContent("#id");
 }
 
+async function connect(page, remote, button = "#connect") {
+    await page.fill("#remote", remote);
+    await page.click(button);
+    await logLine(page, "connected: ");
+}
+
 /** Starts two pages with these ids on the local server and connects the first to the second. */
-async function connected(t, from, to, button = "#connect") {
+async function connected(t, from, to, button) {
     const [sender, receiver] = [await open(t), await open(t)];
     await start(sender, from);
     await start(receiver, to);
-    await sender.fill("#remote", to);
-    await sender.click(button);
-    await logLine(sender, "connected: ");
+    await connect(sender, to, button);
     return [sender, receiver];
 }
 
@@ -62,9 +66,7 @@ test("starts with a chosen id on a chosen server, and again with another id", as
     assert.equal(await start(page, "alice"), "alice");
     assert.equal(await start(page, "alice2"), "alice2");
     await start(other, "henry");
-    await other.fill("#remote", "alice2");
-    await other.click("#connect");
-    await logLine(other, "connected: ");
+    await connect(other, "alice2");
     await send(other, "again");
     await logLine(other, "reply: AGAIN");
 });
@@ -73,9 +75,7 @@ test("starts on the default server, also when Connect comes first", async t => {
     const [page, other] = [await open(t), await open(t)];
     const id = await start(page, null, "");
     assert.match(id, /^[0-9a-f-]{36}$/);
-    await other.fill("#remote", id);
-    await other.click("#connect");
-    await logLine(other, "connected: ");
+    await connect(other, id);
     await send(other, "first");
     await logLine(other, "reply: FIRST");
 });
