@@ -21,6 +21,7 @@ public class DataConnection : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await _conn.DisposeAsync();
+        _dotNetObjectReference.Dispose();
     }
 
     public int GetBufferedAmount() => _synchronousModule.Invoke<int>("GetBufferedAmount", _conn);
@@ -83,11 +84,11 @@ public class DataConnection : IAsyncDisposable
 
     #region Send requests
 
-    public void Send<TData>(TData data)
+    public void Send<TData>(TData data, string? requestId = null)
     {
         // Data is wrapped in an envelope so the receiver can check its type with JSRefIs before
-        // converting it.
-        var json = new PeerJSData(data);
+        // converting it, and a reply can name the request it answers.
+        var json = new PeerJSData(data) { RequestId = requestId };
         _synchronousConn.InvokeVoid("send", json.Serialize());
     }
 

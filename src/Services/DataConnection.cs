@@ -7,10 +7,11 @@ public class DataConnection(IJSObjectReference conn, IJSObjectReference module)
 {
     private readonly IJSObjectReference _conn = conn;
     private readonly IJSObjectReference _module = module;
+    private DotNetObjectReference<DataConnection>? _connRef;
 
     public async Task Initialize(CancellationToken token = default)
     {
-        var connRef = DotNetObjectReference.Create(this);
+        var connRef = _connRef = DotNetObjectReference.Create(this);
         await _module.InvokeVoidAsync(
             "RegisterEvent",
             token,
@@ -60,6 +61,7 @@ public class DataConnection(IJSObjectReference conn, IJSObjectReference module)
     public async ValueTask DisposeAsync()
     {
         await _conn.DisposeAsync();
+        _connRef?.Dispose();
     }
 
     public async Task<PeerJSMetadata?> GetMetadata()

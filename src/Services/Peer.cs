@@ -16,6 +16,8 @@ public sealed class Peer : IAsyncDisposable
     private readonly IJSObjectReference _peer;
     private readonly IJSInProcessObjectReference _synchronousPeer;
 
+    private DotNetObjectReference<Peer>? _netObjectRef;
+
     // Only a module that this class imported itself is disposed with the peer; a module handed in
     // stays with its owner, who may build further peers from it.
     private bool _ownsModule;
@@ -38,6 +40,7 @@ public sealed class Peer : IAsyncDisposable
         // created from the module.
         _synchronousPeer.InvokeVoid("destroy");
         await _peer.DisposeAsync();
+        _netObjectRef?.Dispose();
         if (_ownsModule)
         {
             await _module.DisposeAsync();
@@ -92,9 +95,9 @@ public sealed class Peer : IAsyncDisposable
     /// </summary>
     public void Initialize()
     {
-        var netObjectRef = DotNetObjectReference.Create(this);
-        _synchronousModule.InvokeVoid("RegisterEvent", _peer, "open", netObjectRef, nameof(ExecOnOpen), 1);
-        _synchronousModule.InvokeVoid("RegisterEventWithRefParam", _peer, "connection", netObjectRef, nameof(ExecOnConnection));
+        _netObjectRef = DotNetObjectReference.Create(this);
+        _synchronousModule.InvokeVoid("RegisterEvent", _peer, "open", _netObjectRef, nameof(ExecOnOpen), 1);
+        _synchronousModule.InvokeVoid("RegisterEventWithRefParam", _peer, "connection", _netObjectRef, nameof(ExecOnConnection));
     }
 
     [JSInvokable]

@@ -25,6 +25,11 @@ public class PeerJSData
     public string? TypeAssembly { get; set; }
     public string? TypeFullName { get; set; }
 
+    /// <summary>
+    /// Names the request that a reply answers; the receiver sends it back with its reply.
+    /// </summary>
+    public string? RequestId { get; set; }
+
     [JsonIgnore]
     public Type Type
     {

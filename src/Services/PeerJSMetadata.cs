@@ -13,7 +13,8 @@ public class PeerJSMetadata
 
     public Type GetDataHandlerType()
     {
-        var type = Assembly.Load(AssemblyFullName!).GetType(ClassFullName!);
+        var type = Assembly.Load(AssemblyFullName!).GetType(ClassFullName!)
+            ?? throw new InvalidOperationException($"Type '{ClassFullName}' not found.");
         if (type is not null && !typeof(IPeerJsRequestHandler).IsAssignableFrom(type))
         {
             throw new InvalidOperationException(

@@ -98,8 +98,13 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             _peer.OnOpen += OnOpen;
             //Initialize peer object
             _peer.Initialize();
-            //Wait for peer ready
-            await semaphoreSlim.WaitAsync();
+            //Wait for peer ready; a peer that never opens is ended, so a later call starts a new one
+            if (!await semaphoreSlim.WaitAsync(DefaultTimeout))
+            {
+                await _peer.DisposeAsync();
+                _peer = null;
+                throw new TimeoutException($"timeout {DefaultTimeout} milliseconds");
+            }
             return;
 
             // Unsubscribes itself after the first open, so a later open event cannot Release a
@@ -123,22 +128,29 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     /// <returns>A task that represents the asynchronous operation.</returns>
     public async Task EnsureIsInitialized()
     {
-        // A peer is built only on the first call. Later calls go straight to the Id check below.
+        // A peer is built only when none is held. Later calls go straight to the Id check below.
+        // The module is awaited before the check, so calls that start together build one peer.
+        var module = await _moduleTask.Value;
         if (_peer == null)
         {
             SemaphoreSlim semaphoreSlim = new(0, 1);
 
             try
             {
-                _peer = Peer.BuildPeer(await _moduleTask.Value);
+                _peer = Peer.BuildPeer(module);
 
                 _peer.OnConnection += OnConnection!;
                 //Need for wait peer connection is ready
                 _peer.OnOpen += OnOpen;
                 //Initialize peer object in js
                 _peer.Initialize();
-                //Wait for peer ready
-                await semaphoreSlim.WaitAsync();
+                //Wait for peer ready; a peer that never opens is ended, so a later call starts a new one
+                if (!await semaphoreSlim.WaitAsync(DefaultTimeout))
+                {
+                    await _peer.DisposeAsync();
+                    _peer = null;
+                    throw new TimeoutException($"timeout {DefaultTimeout} milliseconds");
+                }
             }
             finally
             {
@@ -158,7 +170,12 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         //Wait for peer id ready
         while (Id == null)
         {
-            // Checks every 10 ms until the peer has an id.
+            // Checks every 10 ms until the peer has an id, or until a peer that timed out is dropped.
+            if (_peer == null)
+            {
+                throw new TimeoutException($"timeout {DefaultTimeout} milliseconds");
+            }
+
             await Task.Delay(10);
         }
     }
@@ -192,6 +209,9 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
         TResponse? response = default;
 
+        // Ties the reply to this request, when several requests share the connexion.
+        var requestId = Guid.NewGuid().ToString();
+
         // Starts at 0 with a maximum of 1, so WaitAsync blocks until the first reply. A second
         // Release throws, and OnData catches that.
         SemaphoreSlim semaphoreSlim = new(0, 1);
@@ -211,7 +231,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             // Subscribing before Send means a reply that comes back quickly is still caught.
             conn.OnData += OnData;
 
-            conn.Send(data);
+            conn.Send(data, requestId);
 
             // The timeout is in milliseconds and defaults to 60000 (one minute).
             if (!await semaphoreSlim.WaitAsync(timeout ?? DefaultTimeout))
@@ -258,7 +278,13 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
         void OnData(PeerJSData receivedData)
         {
-            // If several messages arrive before the wait ends, the last one is the one read.
+            // Replies to other requests are left to their own callers. If several messages arrive
+            // before the wait ends, the last one is the one read.
+            if (receivedData?.RequestId != requestId)
+            {
+                return;
+            }
+
             peerJsData = receivedData;
             //try to release the semaphore, same message can be received multiple times.
             try
@@ -346,14 +372,19 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             if (!await semaphoreSlim.WaitAsync(timeout ?? DefaultTimeout))
             {
                 conn.OnOpen -= OnOpen;
+                // The connection that never opened is closed and disposed, not left behind.
+                conn.Close();
+                await conn.DisposeAsync();
                 throw new TimeoutException($"timeout {timeout ?? DefaultTimeout} milliseconds");
             }
 
             conn.OnOpen -= OnOpen;
 
             // The connection is stored only once it has opened. On timeout nothing is stored.
+            // When the remote closes it, OnCloseConnexion clears it.
             _connexions[id] = conn;
             _connexionsLastUpdate[id] = DateTime.Now;
+            conn.OnClose += OnCloseConnexion;
 
             return id;
         }
@@ -419,6 +450,9 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             if (!await semaphoreSlim.WaitAsync(timeout ?? DefaultTimeout))
             {
                 conn.OnOpen -= OnOpen;
+                // The connection that never opened is closed and disposed, not left behind.
+                conn.Close();
+                await conn.DisposeAsync();
                 throw new TimeoutException($"timeout {timeout ?? DefaultTimeout} milliseconds");
             }
 
@@ -426,6 +460,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
             _connexions[id] = conn;
             _connexionsLastUpdate[id] = DateTime.Now;
+            conn.OnClose += OnCloseConnexion;
 
             return id;
         }
@@ -601,7 +636,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
                 //N'envoyer que lorsque Data n'est pas null ou lorsque le process demande une reponse
                 try
                 {
-                    conn.Send(result);
+                    conn.Send(result, data?.RequestId);
                 }
                 catch (Exception e)
                 {

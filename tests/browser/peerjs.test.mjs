@@ -26,10 +26,10 @@ async function open(t) {
 }
 
 /** Waits for a log line that starts with the given text and returns it. */
-async function logLine(page, start) {
+async function logLine(page, start, timeout = 30000) {
     const line = await page.waitForFunction(
         s => [...document.querySelectorAll("#log li")].map(li => li.textContent).find(l => l.startsWith(s)),
-        start, { timeout: 30000 });
+        start, { timeout });
     return line.jsonValue();
 }
 
@@ -71,8 +71,11 @@ test("starts with a chosen id on a chosen server, and again with another id", as
     await logLine(other, "reply: AGAIN");
 });
 
-test("starts on the default server, also when Connect comes first", async t => {
+test("starts on the default server, also when Connect comes first or a start timed out", async t => {
     const [page, other] = [await open(t), await open(t)];
+    await page.fill("#server", "http://127.0.0.1:9999/");
+    await page.click("#start");
+    assert.equal(await logLine(page, "TimeoutException", 90000), "TimeoutException: timeout 60000 milliseconds");
     const id = await start(page, null, "");
     assert.match(id, /^[0-9a-f-]{36}$/);
     await connect(other, id);
@@ -88,6 +91,15 @@ test("request/response: replies come back upper-cased, a remote failure as PeerJ
     await logLine(sender, "reply: WORLD");
     await send(sender, "");
     assert.match(await logLine(sender, "PeerJsDistantException"), /other peer side/);
+    // Two requests in flight at once on the one connexion each get their own reply.
+    await sender.evaluate(() => ["one", "two"].forEach(text => {
+        const input = document.getElementById("text");
+        input.value = text;
+        input.dispatchEvent(new Event("change", { bubbles: true }));
+        document.getElementById("send").click();
+    }));
+    await logLine(sender, "reply: ONE");
+    await logLine(sender, "reply: TWO");
 });
 
 test("one-way: the text shows up on the receiving page", async t => {
