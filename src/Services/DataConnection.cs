@@ -11,13 +11,13 @@ public class DataConnection(IJSObjectReference conn, IJSObjectReference module)
 
     public async Task Initialize(CancellationToken token = default)
     {
-        var connRef = _connRef = DotNetObjectReference.Create(this);
+        _connRef = DotNetObjectReference.Create(this);
         await _module.InvokeVoidAsync(
             "RegisterEvent",
             token,
             _conn,
             "open",
-            connRef,
+            _connRef,
             nameof(ExecOnOpen),
             PeerJsResultType.OnOpen
         );
@@ -26,7 +26,7 @@ public class DataConnection(IJSObjectReference conn, IJSObjectReference module)
             token,
             _conn,
             "data",
-            connRef,
+            _connRef,
             nameof(ExecOnData),
             PeerJsResultType.OnData
         );

@@ -15,13 +15,13 @@ public class PeerJSMetadata
     {
         var type = Assembly.Load(AssemblyFullName!).GetType(ClassFullName!)
             ?? throw new InvalidOperationException($"Type '{ClassFullName}' not found.");
-        if (type is not null && !typeof(IPeerJsRequestHandler).IsAssignableFrom(type))
+        if (!typeof(IPeerJsRequestHandler).IsAssignableFrom(type))
         {
             throw new InvalidOperationException(
                 $"Type '{ClassFullName}' does not implement {nameof(IPeerJsRequestHandler)}."
             );
         }
-        return type!;
+        return type;
     }
 
     public string? AssemblyFullName { get; set; }

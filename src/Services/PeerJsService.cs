@@ -381,10 +381,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             conn.OnOpen -= OnOpen;
 
             // The connection is stored only once it has opened. On timeout nothing is stored.
-            // When the remote closes it, OnCloseConnexion clears it.
-            _connexions[id] = conn;
-            _connexionsLastUpdate[id] = DateTime.Now;
-            conn.OnClose += OnCloseConnexion;
+            RegisterConnexion(conn, id);
 
             return id;
         }
@@ -458,9 +455,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
             conn.OnOpen -= OnOpen;
 
-            _connexions[id] = conn;
-            _connexionsLastUpdate[id] = DateTime.Now;
-            conn.OnClose += OnCloseConnexion;
+            RegisterConnexion(conn, id);
 
             return id;
         }
@@ -661,7 +656,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     /// <summary>
     /// Registers a new connexion.
     /// </summary>
-    /// <param name="conn">The received connexion.</param>
+    /// <param name="conn">The received or opened connexion.</param>
     /// <param name="id">The connexion ID.</param>
     /// <returns>True if successful, otherwise false.</returns>
     private bool RegisterConnexion(DataConnection conn, string id)
