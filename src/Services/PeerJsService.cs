@@ -63,7 +63,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
     /// <summary>
     /// Id of active peer
     /// </summary>
-    public string? Id => _peer?.Id!;
+    public string? Id => _peer?.Id;
 
     #region Init and peer stuff
 
@@ -94,7 +94,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
 
             _peer = Peer.BuildPeer(moduleTask, id, peerjsServerUrl);
 
-            _peer.OnConnection += OnConnection!;
+            _peer.OnConnection += OnConnection;
             _peer.OnOpen += OnOpen;
             //Initialize peer object
             _peer.Initialize();
@@ -139,7 +139,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             {
                 _peer = Peer.BuildPeer(module);
 
-                _peer.OnConnection += OnConnection!;
+                _peer.OnConnection += OnConnection;
                 //Need for wait peer connection is ready
                 _peer.OnOpen += OnOpen;
                 //Initialize peer object in js
@@ -353,7 +353,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             // the link under.
             Models.PeerJSMetadata meta = new()
             {
-                Source = Id!,
+                Source = Id,
                 Id = id,
             };
 
@@ -366,7 +366,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             {
                 Reliable = reliable,
                 Metadata = meta,
-                Serialization = serializationType.GetDescription()!,
+                Serialization = serializationType.GetDescription(),
             });
 
             if (!await semaphoreSlim.WaitAsync(timeout ?? DefaultTimeout))
@@ -431,7 +431,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         {
             Models.PeerJSMetadata meta = new()
             {
-                Source = Id!,
+                Source = Id,
                 Id = id,
             };
 
@@ -441,7 +441,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             {
                 Reliable = reliable,
                 Metadata = meta,
-                Serialization = serializationType.GetDescription()!,
+                Serialization = serializationType.GetDescription(),
             });
 
             if (!await semaphoreSlim.WaitAsync(timeout ?? DefaultTimeout))
