@@ -62,11 +62,9 @@ public sealed class Peer : IAsyncDisposable
     {
         // A new Guid per call adds a unique query string, so each call loads a fresh module copy
         // instead of a cached one.
-        var moduleTask = new Lazy<Task<IJSObjectReference>>(() => jsRuntime.InvokeAsync<IJSObjectReference>(
+        var module = await jsRuntime.InvokeAsync<IJSObjectReference>(
             "import", "./_content/" + typeof(Peer).Assembly.GetName().Name + "/peerjs-helper.js?cacheVersion="
-            + Guid.NewGuid()).AsTask());
-
-        var module = await moduleTask.Value;
+            + Guid.NewGuid());
         var peer = BuildPeer(module);
         peer._ownsModule = true;
         return peer;

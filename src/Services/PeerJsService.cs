@@ -90,9 +90,9 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         {
             // The import runs once per service. The GUID in the query string gives each instance
             // its own URL, so a cached copy is not reused.
-            var moduleTask = await _moduleTask.Value;
+            var module = await _moduleTask.Value;
 
-            _peer = Peer.BuildPeer(moduleTask, id, peerjsServerUrl);
+            _peer = Peer.BuildPeer(module, id, peerjsServerUrl);
 
             _peer.OnConnection += OnConnection;
             _peer.OnOpen += OnOpen;
