@@ -67,9 +67,8 @@ public class DataConnection : IAsyncDisposable
     [JSInvokable]
     public void ExecOnData(string data)
     {
-        var response = PeerJSData.Deserialize(data);
         // If the JSON is the literal null, subscribers receive null.
-        OnData?.Invoke(response!);
+        OnData?.Invoke(PeerJSData.Deserialize(data)!);
     }
 
     public event Action<IJSObjectReference>? OnError;
@@ -88,8 +87,7 @@ public class DataConnection : IAsyncDisposable
     {
         // Data is wrapped in an envelope so the receiver can check its type with JSRefIs before
         // converting it, and a reply can name the request it answers.
-        var json = new PeerJSData(data) { RequestId = requestId };
-        _synchronousConn.InvokeVoid("send", json.Serialize());
+        _synchronousConn.InvokeVoid("send", new PeerJSData(data) { RequestId = requestId }.Serialize());
     }
 
     #endregion
