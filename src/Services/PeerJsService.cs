@@ -118,7 +118,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         }
         finally
         {
-            semaphoreSlim?.Dispose();
+            semaphoreSlim.Dispose();
         }
     }
 
@@ -154,7 +154,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
             }
             finally
             {
-                semaphoreSlim?.Dispose();
+                semaphoreSlim.Dispose();
             }
 
             return;
@@ -273,7 +273,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         }
         finally
         {
-            semaphoreSlim?.Dispose();
+            semaphoreSlim.Dispose();
         }
 
         void OnData(PeerJSData receivedData)
@@ -387,7 +387,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         }
         finally
         {
-            semaphoreSlim?.Dispose();
+            semaphoreSlim.Dispose();
         }
 
         void OnOpen(DataConnection dataConnection)
@@ -461,7 +461,7 @@ public class PeerJsService(IJSRuntime jsRuntime, ILogger<PeerJsService> logger) 
         }
         finally
         {
-            semaphoreSlim?.Dispose();
+            semaphoreSlim.Dispose();
         }
 
         void OnOpen(DataConnection e)
